@@ -35,8 +35,7 @@ void Serve(TcpClient client) {
 				continue;
 			Send(net, ((MemoryStream)o.BaseStream).ToArray());
 		}
-	} catch (EndOfStreamException) {
-	} catch (IOException) {
+	} catch (IOException) { // the client has gone
 	}
 }
 
@@ -83,8 +82,11 @@ object Value(BinaryReader r) {
 	if (type is not (0x26 or 0x68))
 		throw new NotSupportedException($"Parameter type 0x{type:X2} is not supported");
 	r.ReadByte();
-	long v = r.ReadByte() switch { 0 => long.MinValue, 1 => r.ReadByte(), 2 => r.ReadInt16(), 4 => r.ReadInt32(), _ => r.ReadInt64() };
-	return v == long.MinValue ? DBNull.Value : type == 0x68 ? v != 0 : v;
+	int size = r.ReadByte();
+	if (size == 0)
+		return DBNull.Value;
+	long v = size switch { 1 => r.ReadByte(), 2 => r.ReadInt16(), 4 => r.ReadInt32(), _ => r.ReadInt64() };
+	return type == 0x68 ? v != 0 : v;
 }
 
 void Run(MySqlConnection db, int type, byte[] msg, BinaryWriter o) {
