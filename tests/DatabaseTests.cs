@@ -1,3 +1,4 @@
+using CodeHelper.Core.Database.Attributes;
 using CodeHelper.Core.Database.SqlServer;
 using Example;
 using Microsoft.Data.SqlClient;
@@ -42,7 +43,11 @@ public class DatabaseTests {
 		p.Save(Conn);
 		Assert.Equal([(p.Id, tag + "b")], Rows().Select(r => (r.Id, r.Name)));
 		new object().Save("Server=no-such-server"); // no [DBInfo]: no call
+		Assert.Throws<InvalidOperationException>(() => new PersonOfUnknownReturnID { Name = tag + "c" }.Save(Conn));
 	}
+
+	[DBInfo("person_save", "person_id")]
+	public class PersonOfUnknownReturnID : Person { }
 
 	[Fact]
 	public void SaveThroughAProcedureStoresOnlyTheSaveToDBFields() {

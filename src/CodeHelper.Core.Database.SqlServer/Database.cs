@@ -57,7 +57,8 @@ public static class Database {
 							.Single(p => p!.DBField()!.FieldName == _dbInfo.SaveReturnID);
 					if (_p is not null)
 						_p.SetValue(obj, Convert.ChangeType(_retVal, _p.PropertyType));
-				} catch {
+				} catch (Exception ex) {
+					throw new InvalidOperationException($"O ID retornado por {_dbInfo.SaveSP} não pôde ser gravado no campo {_dbInfo.SaveReturnID}", ex);
 				}
 			}
 		}
