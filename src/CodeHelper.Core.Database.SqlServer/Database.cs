@@ -48,13 +48,13 @@ public static class Database {
 		DBInfo? _dbInfo = (DBInfo?)obj!.GetType().GetCustomAttribute(typeof(DBInfo));
 		if (_dbInfo != null && !string.IsNullOrEmpty(_dbInfo.SaveSP)) {
 			object? _retVal = 
-				obj!.Save(DBConnString, _dbInfo.SaveSP);
+				obj.Save(DBConnString, _dbInfo.SaveSP);
 			if (_retVal != null && !string.IsNullOrEmpty(_dbInfo.SaveReturnID)) {
 				try {
 					PropertyInfo? _p = 
-						obj!.GetType().GetProperties()
+						obj.GetType().GetProperties()
 							.Where(p => p.GetCustomAttribute(typeof(DBFieldAttribute))!=null)
-							.Single(p => p!.DBField()!.FieldName == _dbInfo.SaveReturnID);
+							.Single(p => p.DBField()!.FieldName == _dbInfo.SaveReturnID);
 					if (_p is not null)
 						_p.SetValue(obj, Convert.ChangeType(_retVal, _p.PropertyType));
 				} catch (Exception ex) {
@@ -249,8 +249,8 @@ public static class Database {
 				reader.GetColumnSchema().ToList().ForEach(c => {
 					try {
 						var field =
-							properties!
-								.Single(p => p!.DBField()!.FieldName == c.ColumnName);
+							properties
+								.Single(p => p.DBField()!.FieldName == c.ColumnName);
 						if ((field != null) && (reader[c.ColumnName] != DBNull.Value))
 							field.SetValue(MyObject, reader[c.ColumnName]);
 					} catch {
